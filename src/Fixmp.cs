@@ -55,12 +55,11 @@ public class Fixmp
         }
 
         // Get the current directory
-        String currentDirectory = Directory.GetCurrentDirectory();
+        String currentDirectory = String.Empty;
 
         try
         {
-            // Unlike the call above, GetCurrentDirectory is made outside this try, so an exception
-            // it throws is not caught here.
+            currentDirectory = Directory.GetCurrentDirectory();
             if (currentDirectory == null || currentDirectory == String.Empty)
             {
                 PrintString("Unable to determine the current directory.  Processing failed.");
