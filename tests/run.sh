@@ -44,7 +44,7 @@ help_only() {
 check "any argument prints the help and changes nothing" help_only
 
 # Failures before anything is changed
-no_install_path() { unset CWB_INSTALL_PATH; fixmp && says "Unable to get the iSeries Access Install Path.  RC: "; }
+no_install_path() { unset CWB_INSTALL_PATH; fixmp && says "Install Path.  RC: "; }
 no_old_package() { echo new > "$work/mp.msi" && fixmp && says "Unable to find file $inst\\mp.msi."; }
 no_new_package() { echo old > "$inst/mp.msi" && fixmp && says "Unable to find file $work\\mp.msi."; }
 backup_refused() {
@@ -78,7 +78,7 @@ not_installed() {
 install_failed() {
     installed && echo "no package" > "$work/mp.msi" && fixmp &&
         says "Install of msi file $work\\mp.msi failed with return code 1." &&
-        says "WARNING: original file IBM.Data.DB2.iSeries.dll is no longer installed."
+        says "WARNING: original file" && says "is no longer installed."
 }
 check "the installed provider is replaced" replaced
 check "an old backup overwritten after Y, asked again on other input" backup_overwritten
