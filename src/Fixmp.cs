@@ -79,8 +79,7 @@ public class Fixmp
         // *******
         // Make sure there is an mp.msi file in the install directory
         String oldMsiFileName = installPath + @"\mp.msi";
-        // The new package is taken from the working folder. If that folder is the install
-        // directory, both names point to the same file and the old package gets reinstalled.
+        // The new package is taken from the working folder, which must not be the install directory.
         String newMsiFileName = currentDirectory + @"\mp.msi";
         String savedMsiFileName = installPath + @"\mp.msi.sav";
 
@@ -93,6 +92,13 @@ public class Fixmp
         if (File.Exists(newMsiFileName) == false) 
         {
             PrintString("Unable to find file " + newMsiFileName + ".  Processing failed.");
+            return; // ==========>
+        }
+
+        if (String.Compare(Path.GetFullPath(newMsiFileName), Path.GetFullPath(oldMsiFileName), true) == 0)
+        {
+            PrintString("Unable to replace " + oldMsiFileName + " with itself; run this program from a separate"
+                + " directory.  Processing failed.");
             return; // ==========>
         }
             

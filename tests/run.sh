@@ -55,10 +55,15 @@ folder_removed() {
     (cd "$work" && rmdir "$work" && mono "$root/bin/Debug/net48/Fixmp.exe") > "$tmp/out" 2>&1 &&
         says "An unexpected exception occurred when trying to retrieve the current directory.  Processing failed."
 }
+in_install_folder() {
+    installed && files > "$tmp/before" && (cd "$inst" && mono "$root/bin/Debug/net48/Fixmp.exe") > "$tmp/out" 2>&1 &&
+        says "Unable to replace $inst\\mp.msi with itself" && files | cmp -s - "$tmp/before"
+}
 check "no install path" no_install_path
 check "no mp.msi in the install folder" no_old_package
 check "no mp.msi in the working folder" no_new_package
 check "an old backup kept when answered N" backup_refused
+check "started in the install folder changes nothing" in_install_folder
 check "a removed working folder is reported" folder_removed
 
 # The replacement
